@@ -1,0 +1,55 @@
+using System;
+using System.Reflection;
+using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Query;
+
+namespace FenriRix
+{
+    public class PostJalnoTroDocumentCreate : Plugin
+    {
+        public PostJalnoTroDocumentCreate()
+            : base(typeof(PostJalnoTroDocumentCreate))
+        {
+            RegisteredEvents.Add(new Tuple<int, string, string, Action<LocalPluginContext>>(40, "Create", "asign_jalnotrodocuments", new Action<LocalPluginContext>(this.ExecutePostJalnoTroDocumentCreate)));
+        }
+
+        protected void ExecutePostJalnoTroDocumentCreate(LocalPluginContext localContext)
+        {
+            if (localContext == null)
+            {
+                throw new ArgumentNullException("localContext");
+            }
+
+            ITracingService tracingService = localContext.TracingService;
+            IPluginExecutionContext context = localContext.PluginExecutionContext;
+            IOrganizationService service = localContext.OrganizationService;
+
+            if (context.InputParameters.Contains("Target") && context.InputParameters["Target"] is Entity)
+            {
+                tracingService.Trace(Assembly.GetExecutingAssembly().GetCustomAttribute<JalnoTroAssemblyAttribute>().CRMSolutionVersion);
+
+                try
+                {
+                    //refresh status from server
+                    string entityName = context.PrimaryEntityName;
+                    Guid primaryEntityId = context.PrimaryEntityId;
+                    Entity et = new Entity(entityName);
+                    et.Id = primaryEntityId;
+
+                    et.Attributes.Add("asign_refresh", 1);
+                    service.Update(et);
+                  
+
+                }
+                catch (Exception ex)
+                {
+                    //eat exceptions
+                }
+            }
+
+
+        }
+    }
+
+
+}
