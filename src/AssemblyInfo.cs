@@ -1,0 +1,1 @@
+[assembly: JalnoTroAssembly("1.0.0.0")]
