@@ -254,6 +254,10 @@ namespace FenriRix
                     {
                         jalnoTroEnvelope.Attributes.Add("asign_completedenvelopepassword", completedEnvelopePassword);
                     }
+                    if (redirectURL != null && redirectURL.Length > 0)
+                    {
+                        jalnoTroEnvelope.Attributes.Add("asign_redirecturl", redirectURL);
+                    }
 
                     EntityReference relatedEntityReference = null;
 

@@ -72,7 +72,7 @@ namespace FenriRix
                 "asign_allowupdatebyentereddata", "asign_documentvalues", "asign_jalnotrositerooturl", "asign_contextid",
                 "asign_documentid", "asign_authtoken", "asign_completeddocumentpassword");
 
-            //here we're adding all string attributes that may have been provided
+            //here we're adding all string and lookup attributes that may have been provided
             //we need to do this since we don't have access to the updated entity, only the entity from context
             RetrieveEntityRequest retrieveEntityReq = new RetrieveEntityRequest();
             retrieveEntityReq.RetrieveAsIfPublished = true;
@@ -81,10 +81,11 @@ namespace FenriRix
             RetrieveEntityResponse retrieveEntityRes = (RetrieveEntityResponse)orgService.Execute(retrieveEntityReq);
             foreach (Microsoft.Xrm.Sdk.Metadata.AttributeMetadata metadata in retrieveEntityRes.EntityMetadata.Attributes)
             {
-                // Every string attribute of the entity is added to the column set. The JotBlock
-                // names in GetDocumentValues look up "asign_<name>id" and "new_<name>id" in this
-                // retrieved record, so only attributes fetched here can be found there.
-                if (metadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.String) { cols.AddColumn(metadata.LogicalName); }
+                // Every string and lookup attribute of the entity is added to the column set. The
+                // JotBlock names in GetDocumentValues look up "asign_<name>id" and "new_<name>id" in
+                // this retrieved record, so only attributes fetched here can be found there.
+                if (metadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.String
+                    || metadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Lookup) { cols.AddColumn(metadata.LogicalName); }
             }
 
             // This is the stored state of the record before the update. Values sent in the Target
