@@ -63,7 +63,7 @@ namespace Dynamics
                     values[property.Name] = Convert.ChangeType(fallback.Value, type);
                 }
             }
-            ExecutionContext context = new ExecutionContext(1, record.LogicalName, record.Id, userId) { MessageName = "Update" };
+            ExecutionContext context = new ExecutionContext(1, record.LogicalName, record.Id, userId);
             WorkflowInvoker invoker = new WorkflowInvoker(activity);
             invoker.Extensions.Add(new Tracer(this));
             invoker.Extensions.Add(context);

@@ -8,7 +8,7 @@ using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 
 /// <summary>
-/// The Dynamics stand-in with the given plug-ins registered (all seven when none are named), a user, and a
+/// The Dynamics stand-in with the given plug-ins registered (all seven for new Host()), a user, and a
 /// configuration pointing at a JalnoTro stand-in on a free loopback port.
 /// </summary>
 public sealed class Host : IDisposable
