@@ -40,17 +40,11 @@ namespace FenriRix
 
         public void Execute(IServiceProvider serviceProvider)
         {
-            if (serviceProvider == null)
-            {
-                throw new ArgumentNullException("serviceProvider");
-            }
-
             LocalPluginContext localContext = new LocalPluginContext(serviceProvider);
             IPluginExecutionContext context = localContext.PluginExecutionContext;
             foreach (Tuple<int, string, string, Action<LocalPluginContext>> registered in registeredEvents)
             {
-                if (registered.Item1 == context.Stage && registered.Item2 == context.MessageName
-                    && (string.IsNullOrEmpty(registered.Item3) || registered.Item3 == context.PrimaryEntityName))
+                if (registered.Item1 == context.Stage && registered.Item2 == context.MessageName && registered.Item3 == context.PrimaryEntityName)
                 {
                     registered.Item4(localContext);
                     return;
