@@ -8,11 +8,7 @@ using System.Reflection;
 
 namespace System.Activities
 {
-    public abstract class Activity
-    {
-    }
-
-    public abstract class CodeActivity : Activity
+    public abstract class CodeActivity
     {
         protected abstract void Execute(CodeActivityContext context);
 
@@ -93,9 +89,9 @@ namespace System.Activities
     {
         private readonly CodeActivity activity;
 
-        public WorkflowInvoker(Activity workflow)
+        public WorkflowInvoker(CodeActivity workflow)
         {
-            activity = (CodeActivity)workflow;
+            activity = workflow;
             Extensions = new List<object>();
         }
 
