@@ -608,7 +608,7 @@ namespace FenriRix
                     // read the jason parameter map into a nav list
                     XmlReader sreader =
                         System.Runtime.Serialization.Json.JsonReaderWriterFactory.CreateJsonReader(
-                        Encoding.ASCII.GetBytes(paramMap),
+                        Encoding.UTF8.GetBytes(paramMap),
                         new System.Xml.XmlDictionaryReaderQuotas());
                     XmlDocument doc = new XmlDocument();
                     doc.Load(sreader);

@@ -98,7 +98,8 @@ namespace FenriRix
                                     {
                                         if (readStream != null)
                                         {
-                                            tracingService.Trace(readStream.ReadToEnd());
+                                            strResult = readStream.ReadToEnd();
+                                            tracingService.Trace(strResult);
                                         }
                                     }
                                 }

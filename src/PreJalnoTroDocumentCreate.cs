@@ -78,7 +78,7 @@ namespace FenriRix
                     if (thisEntity.Attributes.Contains("asign_templateparameters"))
                     {
                         //really this shouldn't contain any newline characters, but replacing just in case
-                        templateparameters = thisEntity.GetAttributeValue<string>("asign_templateparameters").Replace("\r", "").Replace("\n", "&#13;&#10;");
+                        templateparameters = (thisEntity.GetAttributeValue<string>("asign_templateparameters") ?? string.Empty).Replace("\r", "").Replace("\n", "&#13;&#10;");
                     }
 
                     if (thisEntity.Attributes.Contains("asign_documenthistory")==false)
@@ -89,11 +89,11 @@ namespace FenriRix
                     int expirationDays = 0;
                     if (thisEntity.Attributes.Contains("asign_ordernumberorinformation"))
                     {
-                        ordernumberinformation = SecurityElement.Escape(thisEntity.GetAttributeValue<string>("asign_ordernumberorinformation"));
+                        ordernumberinformation = SecurityElement.Escape(thisEntity.GetAttributeValue<string>("asign_ordernumberorinformation")) ?? string.Empty;
                     }
                     if (thisEntity.Attributes.Contains("asign_completeddocumentpassword"))
                     {
-                        completeddocumentpassword = thisEntity.GetAttributeValue<string>("asign_completeddocumentpassword");
+                        completeddocumentpassword = SecurityElement.Escape(thisEntity.GetAttributeValue<string>("asign_completeddocumentpassword")) ?? string.Empty;
                     }
                     if (thisEntity.Attributes.Contains("asign_expirationdays"))
                     {
@@ -102,7 +102,7 @@ namespace FenriRix
 
                     if (thisEntity.Attributes.Contains("asign_submitdocumentannotationid"))
                     {
-                        asign_submitdocumentannotationid = thisEntity.GetAttributeValue<string>("asign_submitdocumentannotationid");
+                        asign_submitdocumentannotationid = thisEntity.GetAttributeValue<string>("asign_submitdocumentannotationid") ?? string.Empty;
                         tracingService.Trace("Document to be submitted from note [asign_submitdocumentannotationid]:{0}", asign_submitdocumentannotationid);
                         if (thisEntity.Attributes.Contains("asign_parsedynamicjotblocks"))
                         {
@@ -119,11 +119,11 @@ namespace FenriRix
                     }
                     if (thisEntity.Attributes.Contains("asign_sharepointsite")) 
                     {
-                        sharepoint = "<Parameter Name=\"JalnoTroCRM:SharepointURL\" Value=\"" + thisEntity.GetAttributeValue<string>("asign_sharepointsite") +"\" />";
+                        sharepoint = "<Parameter Name=\"JalnoTroCRM:SharepointURL\" Value=\"" + SecurityElement.Escape(thisEntity.GetAttributeValue<string>("asign_sharepointsite")) +"\" />";
                     }
                     if (thisEntity.Attributes.Contains("asign_sharepointlibrary"))
                     {
-                        sharepoint = sharepoint + "<Parameter Name=\"JalnoTroCRM:Library\" Value=\"" + thisEntity.GetAttributeValue<string>("asign_sharepointlibrary") + "\" />";
+                        sharepoint = sharepoint + "<Parameter Name=\"JalnoTroCRM:Library\" Value=\"" + SecurityElement.Escape(thisEntity.GetAttributeValue<string>("asign_sharepointlibrary")) + "\" />";
                     }
 
                     if (thisEntity.Attributes.Contains("asign_jalnotroenvelopesid"))

@@ -202,13 +202,15 @@ namespace FenriRix
                     {
                         service.Trace("To call GetDocumentValues");
                         GetDocumentValues(ref context, ref orgService, ref service, ref entity, ref updateEntity);
-                        // The allow flag is cleared even when GetDocumentValues fails, because
-                        // that method traces and swallows its errors.
-                        if (updateEntity.Attributes.ContainsKey("asign_allowupdatebyentereddata"))
+                        // The allow flag is cleared only once the values are stored. GetDocumentValues
+                        // traces and swallows its errors, so after a failed fetch the flag stays set
+                        // and a later refresh fetches the values again.
+                        bool valuesStored = updateEntity.Attributes.ContainsKey("asign_documentvalues");
+                        if (valuesStored && updateEntity.Attributes.ContainsKey("asign_allowupdatebyentereddata"))
                         {
                             updateEntity["asign_allowupdatebyentereddata"] = false;
                         }
-                        else
+                        else if (valuesStored)
                         {
                             updateEntity.Attributes.Add(new KeyValuePair<string, object>("asign_allowupdatebyentereddata", false));
                         }
@@ -471,10 +473,9 @@ namespace FenriRix
                                                 // on the tracking record.
                                                 if (reference.Length > 0)
                                                 {
-                                                    // If the target lookup is empty on this record, no
-                                                    // condition is added. The query then runs
-                                                    // unfiltered, and TopCount 1 takes whatever single
-                                                    // row comes back first.
+                                                    // If the target lookup is empty on this record, this
+                                                    // JotBlock throws and the per-block catch traces it;
+                                                    // an unfiltered query would take an unrelated row.
                                                     if (entity.Attributes.ContainsKey(target))
                                                     {
                                                         er = (EntityReference)entity.Attributes[target];
@@ -484,6 +485,7 @@ namespace FenriRix
                                                     else
                                                     {
                                                         tracingService.Trace("referenced field not found: {0}", reference);
+                                                        throw new Exception(string.Format("Unable to determine field to update from {0}", sName));
                                                     }
                                                 }
                                                 else
@@ -671,6 +673,8 @@ namespace FenriRix
                                                                 
                                                                 case "long": linkedentity.Attributes.Add(fieldType[0], Convert.ToInt64(sValue)); break;
                                                                 
+                                                                case "decimal": linkedentity.Attributes.Add(fieldType[0], Convert.ToDecimal(sValue)); break;
+
                                                                 case "double": linkedentity.Attributes.Add(fieldType[0], Convert.ToDouble(sValue)); break;
                                                                      
                                                                 case "optionsetvalue":
@@ -780,7 +784,7 @@ namespace FenriRix
                 // The password attribute is sent only when the record has a non-empty password.
                 if (password != null && password.Length > 0)
                 {
-                    sb.AppendFormat("<Request ContextIdentifier=\"{0}\" DocumentId=\"{1}\" AuthToken=\"{2}\" Password=\"{3}\"/>", contextId, documentId, authToken, password);
+                    sb.AppendFormat("<Request ContextIdentifier=\"{0}\" DocumentId=\"{1}\" AuthToken=\"{2}\" Password=\"{3}\"/>", contextId, documentId, authToken, System.Security.SecurityElement.Escape(password));
                 }
                 else
                 {

@@ -100,7 +100,7 @@ namespace FenriRix
 
                    if (entity.Attributes.Contains("asign_completedenvelopepassword"))
                    {
-                       envelopepassword = entity.GetAttributeValue<string>("asign_completedenvelopepassword");
+                       envelopepassword = entity.GetAttributeValue<string>("asign_completedenvelopepassword") ?? string.Empty;
                    }
 
                    if (entity.Attributes.Contains("asign_expirationdays"))
@@ -110,7 +110,7 @@ namespace FenriRix
 
                    if (entity.Attributes.Contains("asign_redirecturl"))
                    {
-                       redirecturl = entity.GetAttributeValue<string>("asign_redirecturl");
+                       redirecturl = entity.GetAttributeValue<string>("asign_redirecturl") ?? string.Empty;
                    }
 
                    try

@@ -439,8 +439,9 @@ namespace FenriRix
                      documentEntity.Attributes.Add(new KeyValuePair<String, Object>("asign_refresh", 1));
                      service.Update(documentEntity);
                  }
-                 catch (Exception)
+                 catch (Exception ex)
                  {
+                     tracingService.Trace(ex.Message);
                  }
              }
          }

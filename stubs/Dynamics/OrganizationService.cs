@@ -38,7 +38,7 @@ namespace Dynamics
 
         public Guid Create(Entity entity)
         {
-            Entity target = Copy(entity, null);
+            Entity target = Target(entity);
             if (target.Id == Guid.Empty) target.Id = Guid.NewGuid();
             target[target.LogicalName + "id"] = target.Id;
             if (!target.Contains("createdon")) target["createdon"] = DateTime.UtcNow;
@@ -62,7 +62,7 @@ namespace Dynamics
         public void Update(Entity entity)
         {
             Entity record = Find(entity.LogicalName, entity.Id);
-            Entity target = Copy(entity, null);
+            Entity target = Target(entity);
             organization.RunPipeline(20, "Update", target, userId, depth + 1);
             Entity before = Copy(record, null);
             foreach (KeyValuePair<string, object> attribute in target.Attributes)
@@ -174,6 +174,14 @@ namespace Dynamics
             Entity record = Table(entityName).FirstOrDefault(r => r.Id == id);
             if (record == null) throw Organization.Fault($"{entityName} With Id = {id} Does Not Exist");
             return record;
+        }
+
+        /// <summary>The Target the plug-ins get: the sent attributes as they are, those set to null included.</summary>
+        private static Entity Target(Entity entity)
+        {
+            Entity target = new Entity(entity.LogicalName, entity.Id);
+            target.Attributes.AddRange(entity.Attributes);
+            return target;
         }
 
         /// <summary>A copy of the record with the asked columns (all for null) and the primary id.</summary>

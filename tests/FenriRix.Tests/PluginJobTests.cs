@@ -17,9 +17,10 @@ public class PluginJobTests
         using Host host = new Host(new PreJalnoTroDocumentCreate());
         Entity document = host.NewDocument();
         document["asign_templateparameters"] = "<Parameter Name=\"FirstName\" Value=\"Ada\" />";
-        document["asign_completeddocumentpassword"] = "s3cret";
+        document["asign_completeddocumentpassword"] = "s3\"c&<t";
         document["asign_ordernumberorinformation"] = "PO-17";
         document["asign_expirationdays"] = 5;
+        document["asign_submitdocumentannotationid"] = null;
 
         Entity stored = host.Get("asign_jalnotrodocuments", host.Service.Create(document));
 
@@ -28,7 +29,7 @@ public class PluginJobTests
         var submitted = host.JalnoTro.Documents[(string)stored["asign_documentid"]];
         Assert.Equal(submitted.AuthToken, stored["asign_authtoken"]);
         XElement metadata = submitted.Submitted.Element(Submit + "Metadata");
-        Assert.Equal("s3cret", (string)metadata.Attribute("Password"));
+        Assert.Equal("s3\"c&<t", (string)metadata.Attribute("Password"));
         Assert.Equal("PO-17", (string)metadata.Attribute("OrderNumber"));
         Assert.Equal(DateTime.Now.AddDays(5).ToString("yyyy-MM-dd"), (string)metadata.Attribute("ExpirationDate"));
         Assert.Equal("Ada", (string)submitted.Submitted.Descendants(Submit + "Parameter").Single().Attribute("Value"));
@@ -48,6 +49,7 @@ public class PluginJobTests
         using Host host = new Host();
         Entity document = host.NewDocument();
         document["asign_storecompleteddocumentasnote"] = true;
+        document["asign_completeddocumentpassword"] = "s3\"c&<t";
         Guid id = host.Service.Create(document);
         Assert.Equal("In Progress", host.Get("asign_jalnotrodocuments", id)["asign_jalnotrostatus"]);
 
@@ -84,12 +86,14 @@ public class PluginJobTests
         Guid id = host.Service.Create(document);
 
         host.Sign(host.Get("asign_jalnotrodocuments", id), ("contact.telephone1", "555-0199"),
-            ("contact.numberofchildren:int", "3"), ("account[contact.parentcustomerid].name", "Analytical Engines"));
+            ("contact.numberofchildren:int", "3"), ("contact.exchangerate:decimal", "1.25"), ("account[contact.parentcustomerid].name", "Analytical Engines"),
+            ("account[contact[asign_spousecontactid>contactid].parentcustomerid].name", "Empty lookup, so no account"));
         host.Service.Update(new Entity("asign_jalnotrodocuments", id) { ["asign_refresh"] = 1 });
 
         Entity updated = host.Get("contact", contact);
         Assert.Equal("555-0199", updated["telephone1"]);
         Assert.Equal(3, updated["numberofchildren"]);
+        Assert.Equal(1.25m, updated["exchangerate"]);
         Assert.Equal("Analytical Engines", host.Get("account", account)["name"]);
         Assert.Contains("JotBlockInfo", (string)host.Get("asign_jalnotrodocuments", id)["asign_documentvalues"]);
     }
@@ -98,7 +102,10 @@ public class PluginJobTests
     public void EnvelopeCreateCreatesItAtJalnoTro()
     {
         using Host host = new Host(new PreJalnoTroEnvelopeCreate());
-        Entity stored = host.Get("asign_jalnotroenvelopes", host.Service.Create(host.NewEnvelope()));
+        Entity created = host.NewEnvelope();
+        created["asign_completedenvelopepassword"] = null;
+        created["asign_redirecturl"] = null;
+        Entity stored = host.Get("asign_jalnotroenvelopes", host.Service.Create(created));
 
         Assert.Equal("Created", stored["asign_jalnotrostatus"]);
         var envelope = host.JalnoTro.Envelopes[(string)stored["asign_envelopeid"]];

@@ -41,7 +41,8 @@ public class WorkflowJobTests
             Param("Born", "contact.birthdate#formatdate:{yyyy-mm-dd}"),
             Param("Children", "contact.numberofchildren#formatnumber:{D3}"),
             Param("Company", "account[contact.parentcustomerid].name"),
-            Param("Phone", "contact.telephone1", false, "none")) + "]}", host.Configuration);
+            Param("Phone", "contact.telephone1", false, "none"),
+            Param("Straße", "contact.address1_line2", false, "n° 5")) + "]}", host.Configuration);
 
         IDictionary<string, object> outputs = host.Crm.RunStep(new ExecuteTemplate(), new EntityReference("contact", contact),
             new Dictionary<string, object> { ["JalnoTroTemplateMapReference"] = map }, host.User);
@@ -52,7 +53,8 @@ public class WorkflowJobTests
             + "<Parameter Name=\"Born\" Value=\"1985-12-10\" />"
             + "<Parameter Name=\"Children\" Value=\"002\" />"
             + "<Parameter Name=\"Company\" Value=\"Analytical Engines\" />"
-            + "<Parameter Name=\"Phone\" Value=\"none\" />", document["asign_templateparameters"]);
+            + "<Parameter Name=\"Phone\" Value=\"none\" />"
+            + "<Parameter Name=\"Straße\" Value=\"n° 5\" />", document["asign_templateparameters"]);
         Assert.Equal("In Progress", document["asign_jalnotrostatus"]);
         Assert.Equal("JalnoTro Document", document["asign_documentname"]);
         Assert.True(host.JalnoTro.Documents.ContainsKey((string)document["asign_documentid"]));
