@@ -38,7 +38,7 @@ namespace FenriRix
 
             #region Required variables from context
             //get access to services we need
-            ITracingService service = localContext.TracingService;
+            ITracingService tracingService = localContext.TracingService;
             IPluginExecutionContext context = localContext.PluginExecutionContext;
             IOrganizationService orgService = localContext.OrganizationService;
 
@@ -52,7 +52,7 @@ namespace FenriRix
 
             #region Check for fatal errors
 
-            service.Trace(string.Format("context.Depth={0}", context.Depth));
+            tracingService.Trace(string.Format("context.Depth={0}", context.Depth));
 
             //special check to fix a problem occurring where the UpdateDependentRecords returns an error to set signing steps on tfe linked SIgninglog
             if (context.Depth > 3)
@@ -105,7 +105,7 @@ namespace FenriRix
             JalnoTroAssemblyAttribute version = Assembly.GetExecutingAssembly().GetCustomAttribute<JalnoTroAssemblyAttribute>();
             // This assumes the assembly carries JalnoTroAssemblyAttribute. If it does not, version
             // is null and this line throws before any processing.
-            service.Trace(version.CRMSolutionVersion);
+            tracingService.Trace(version.CRMSolutionVersion);
 
             //this may be a hack to circumvent the fact that a 0 int as part of a query will drop that column out
             if (updateEntity.Attributes.ContainsKey("asign_documentid") && updateEntity.GetAttributeValue<string>("asign_documentid") == "0")
@@ -129,7 +129,7 @@ namespace FenriRix
                 //refresh has been triggered -- remove the key and force load
                 updateEntity["asign_refresh"] = 0;
                 doComplete = true;
-                service.Trace("asign_refresh was set on the document record {0}", updateEntity.Id);
+                tracingService.Trace("asign_refresh was set on the document record {0}", updateEntity.Id);
             }
 
             #endregion
@@ -141,10 +141,10 @@ namespace FenriRix
             // History is fetched only when QueryStatus returns true. It returns false for a stored
             // status that is not open, and for an empty status from the service. Both methods
             // throw InvalidPluginExecutionException on errors, which cancels the whole update.
-            if (QueryStatus(ref context, ref orgService, ref service, ref entity, ref updateEntity, ref newstatus))
+            if (QueryStatus(ref context, ref orgService, ref tracingService, ref entity, ref updateEntity, ref newstatus))
             {
                 //query the document history if status check was success
-                QueryHistory(ref context, ref orgService, ref service, ref entity, ref updateEntity);
+                QueryHistory(ref context, ref orgService, ref tracingService, ref entity, ref updateEntity);
             }
 
             #endregion
@@ -152,7 +152,7 @@ namespace FenriRix
             #region Check for completed documents for storing or retrieval of entered data
 
             //if document is marked as completed:
-            service.Trace("Checking newstatus for need to retrieve completed document");
+            tracingService.Trace("Checking newstatus for need to retrieve completed document");
             // This is the status stored before this update, read from the retrieved record. The
             // Target value that QueryStatus may have just written is not used here.
             string curstatus = entity.GetAttributeValue<string>("asign_jalnotrostatus");
@@ -168,10 +168,10 @@ namespace FenriRix
                 {
                     // This guard stops a second "Signed.PDF" note from being created when the flag
                     // is still set on a record that already has one.
-                    if (!HaveDocument(ref orgService, ref service, entity.Id))
+                    if (!HaveDocument(ref orgService, ref tracingService, entity.Id))
                     {
-                        service.Trace("To call GetCompletedDocument");
-                        GetCompletedDocument(ref context, ref orgService, ref service, ref entity);
+                        tracingService.Trace("To call GetCompletedDocument");
+                        GetCompletedDocument(ref context, ref orgService, ref tracingService, ref entity);
                         // The flag is cleared in the Target so the download is not repeated on
                         // later updates. It is set whether or not the caller supplied the
                         // attribute.
@@ -200,8 +200,8 @@ namespace FenriRix
                     // asign_allowupdatebyentereddata is set again.
                     if (allowUpdate && (documentValuesXml == null || documentValuesXml.Equals(string.Empty)))
                     {
-                        service.Trace("To call GetDocumentValues");
-                        GetDocumentValues(ref context, ref orgService, ref service, ref entity, ref updateEntity);
+                        tracingService.Trace("To call GetDocumentValues");
+                        GetDocumentValues(ref context, ref orgService, ref tracingService, ref entity, ref updateEntity);
                         // The allow flag is cleared only once the values are stored. GetDocumentValues
                         // traces and swallows its errors, so after a failed fetch the flag stays set
                         // and a later refresh fetches the values again.
