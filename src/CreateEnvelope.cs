@@ -110,20 +110,20 @@ namespace FenriRix
                     configurationsQuery.EntityName = "asign_jalnotroconfiguration";
                     configurationsQuery.ColumnSet = new ColumnSet(new string[] { "asign_jalnotrositerooturl", "asign_authenticationtype", "asign_jalnotrouserid", "asign_contextid", "asign_useexpirationoverride", "asign_expirationdaysoverride", "asign_storecompleteddocumentasnote", "asign_allowimmediatepresentment" });
                     
-                    ConditionExpression jalnoTroConfigurationCondition1 = new ConditionExpression();
-                    jalnoTroConfigurationCondition1.AttributeName = "asign_overridesettingsforuser";
-                    jalnoTroConfigurationCondition1.Operator = ConditionOperator.Equal;
-                    jalnoTroConfigurationCondition1.Values.Add(context.UserId);
+                    ConditionExpression overrideForUserCondition = new ConditionExpression();
+                    overrideForUserCondition.AttributeName = "asign_overridesettingsforuser";
+                    overrideForUserCondition.Operator = ConditionOperator.Equal;
+                    overrideForUserCondition.Values.Add(context.UserId);
  
                     FilterExpression configurationsCriteria = new FilterExpression();
                     configurationsCriteria.FilterOperator = LogicalOperator.Or;
-                    configurationsCriteria.Conditions.Add(jalnoTroConfigurationCondition1);
+                    configurationsCriteria.Conditions.Add(overrideForUserCondition);
 
-                    ConditionExpression jalnoTroConfigurationCondition2 = new ConditionExpression();
-                    jalnoTroConfigurationCondition2.AttributeName = "asign_useasdefaultsettingsforall";
-                    jalnoTroConfigurationCondition2.Operator = ConditionOperator.Equal;
-                    jalnoTroConfigurationCondition2.Values.Add(true);
-                    configurationsCriteria.Conditions.Add(jalnoTroConfigurationCondition2);
+                    ConditionExpression defaultForAllCondition = new ConditionExpression();
+                    defaultForAllCondition.AttributeName = "asign_useasdefaultsettingsforall";
+                    defaultForAllCondition.Operator = ConditionOperator.Equal;
+                    defaultForAllCondition.Values.Add(true);
+                    configurationsCriteria.Conditions.Add(defaultForAllCondition);
  
                     configurationsQuery.Criteria = configurationsCriteria;
                     // Ascending order puts a false or unset default flag first, so a configuration

@@ -613,7 +613,7 @@ namespace FenriRix
                     XmlDocument doc = new XmlDocument();
                     doc.Load(sreader);
 
-                    char[] delimitter = new char[1] { '#' };
+                    char[] delimiter = new char[1] { '#' };
                     XmlNodeList xParamNodeList = doc.SelectNodes("//params/*");
                     List<JalnoTroParameter> paramList = new List<JalnoTroParameter>();
                     List<string> evalRootQueryParam = new List<string>();
@@ -629,7 +629,7 @@ namespace FenriRix
                         string xParamTagMap = xParamNode.SelectSingleNode("tagmap").InnerText;
                         if (xParamTagMap.Length > 0) {
                             retrieveField = xParamTagMap;
-                            string[] tagdecode = retrieveField.Split(delimitter);
+                            string[] tagdecode = retrieveField.Split(delimiter);
                             if (tagdecode.Length > 1) {
                                 retrieveField = tagdecode[0];
                                 formats = new string[tagdecode.Length - 1];
@@ -865,22 +865,22 @@ namespace FenriRix
                             if (detectSPLocation) {
                                 // the location was not specified
                                 if (!(hasSPlibrary && hasSPsite)) {
-                                    QueryExpression sploccols = new QueryExpression();
-                                    sploccols.EntityName = "sharepointdocumentlocation";
-                                    sploccols.ColumnSet = new ColumnSet();
-                                    ConditionExpression spregarding = new ConditionExpression();
-                                    spregarding.AttributeName = "regardingobjectid";
-                                    spregarding.Operator = ConditionOperator.Equal;
-                                    spregarding.Values.Add(primaryEntityId);
-                                    FilterExpression attreg = new FilterExpression();
-                                    attreg.FilterOperator = LogicalOperator.And;
-                                    attreg.Conditions.Add(spregarding);
-                                    sploccols.Criteria = attreg;
-                                    sploccols.TopCount = 1;
+                                    QueryExpression spLocationQuery = new QueryExpression();
+                                    spLocationQuery.EntityName = "sharepointdocumentlocation";
+                                    spLocationQuery.ColumnSet = new ColumnSet();
+                                    ConditionExpression regardingCondition = new ConditionExpression();
+                                    regardingCondition.AttributeName = "regardingobjectid";
+                                    regardingCondition.Operator = ConditionOperator.Equal;
+                                    regardingCondition.Values.Add(primaryEntityId);
+                                    FilterExpression regardingFilter = new FilterExpression();
+                                    regardingFilter.FilterOperator = LogicalOperator.And;
+                                    regardingFilter.Conditions.Add(regardingCondition);
+                                    spLocationQuery.Criteria = regardingFilter;
+                                    spLocationQuery.TopCount = 1;
 
-                                    EntityCollection sploc = service.RetrieveMultiple(sploccols);
-                                    if (sploc.Entities.Count.Equals(1)) {
-                                        Guid sharePointDocLocationId = sploc.Entities[0].Id;
+                                    EntityCollection spLocations = service.RetrieveMultiple(spLocationQuery);
+                                    if (spLocations.Entities.Count.Equals(1)) {
+                                        Guid sharePointDocLocationId = spLocations.Entities[0].Id;
                                         RetrieveAbsoluteAndSiteCollectionUrlRequest req = new RetrieveAbsoluteAndSiteCollectionUrlRequest()
                                         {
                                             Target = new EntityReference("sharepointdocumentlocation", sharePointDocLocationId)

@@ -25,7 +25,7 @@ namespace FenriRix
         {
             try
             {
-                byte[] evelopeBytes = Encoding.UTF8.GetBytes(envelope);
+                byte[] envelopeBytes = Encoding.UTF8.GetBytes(envelope);
                 tracingService.Trace("invoking HttpWebRequest.Create(serviceURL).");
                 // This setting is process-wide, so it applies to every later request in the same
                 // process, not just this one.
@@ -42,12 +42,12 @@ namespace FenriRix
                 request.Timeout = 120000;
                 // The length is the UTF-8 byte count, not the character count. For example, "é" is
                 // one character but two bytes.
-                request.ContentLength = evelopeBytes.Length;
+                request.ContentLength = envelopeBytes.Length;
                 request.KeepAlive = false;
                 tracingService.Trace("invoking request.GetRequestStream().");
                 using (Stream stream = request.GetRequestStream())
                 {
-                    stream.Write(evelopeBytes, 0, evelopeBytes.Length);
+                    stream.Write(envelopeBytes, 0, envelopeBytes.Length);
                 }
                 tracingService.Trace("invoking request.GetResponse().");
                 var response = request.GetResponse();
@@ -158,15 +158,15 @@ namespace FenriRix
                             // The last dot separates the trailing field from the nested part.
                             // Example: in "b[c.x>y].z" the trailing field is "z" and the nested
                             // part is "b[c.x>y]".
-                            int dogg = inner.LastIndexOf('.');
-                            if (dogg > 0)
+                            int lastDot = inner.LastIndexOf('.');
+                            if (lastDot > 0)
                             {
                                 if (inner.Contains("["))
                                 {
                                     //this has three entity refs chained together
                                     //process inner, there will be on more layer of ['s
-                                    string lastpart = inner.Substring(dogg + 1);
-                                    inner = inner.Substring(0, dogg);
+                                    string lastpart = inner.Substring(lastDot + 1);
+                                    inner = inner.Substring(0, lastDot);
                                     if (lastpart.Contains("["))
                                     {
                                         var matches2 = Regex.Matches(lastpart, brackPattern);

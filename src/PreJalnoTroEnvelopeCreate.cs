@@ -17,7 +17,7 @@ namespace FenriRix
         public PreJalnoTroEnvelopeCreate()
             :base(typeof(PreJalnoTroEnvelopeCreate))
        {
-           RegisteredEvents.Add(new Tuple<int, string, string, Action<LocalPluginContext>>(20, "Create", "asign_jalnotroenvelopes", new Action<LocalPluginContext>(this.ExecutePreAssureSigEnvelopeCreate)));
+           RegisteredEvents.Add(new Tuple<int, string, string, Action<LocalPluginContext>>(20, "Create", "asign_jalnotroenvelopes", new Action<LocalPluginContext>(this.ExecutePreJalnoTroEnvelopeCreate)));
        }
 
 
@@ -36,7 +36,7 @@ namespace FenriRix
        ///     could execute the plug-in at the same time. All per invocation state information
        ///     is stored in the context. This means that you should not use global variables in plug-ins.
        ///     </remarks>
-       protected void ExecutePreAssureSigEnvelopeCreate(LocalPluginContext localContext)
+       protected void ExecutePreJalnoTroEnvelopeCreate(LocalPluginContext localContext)
        {
            if (localContext == null)
            {
@@ -169,13 +169,13 @@ namespace FenriRix
                        if (responseStr != null)
                        {
                            tracer.Trace("Response contents:{0}{1}", Environment.NewLine, responseStr);
-                           XmlDocument soapResonse = new XmlDocument();
-                           soapResonse.LoadXml(responseStr);
+                           XmlDocument soapResponse = new XmlDocument();
+                           soapResponse.LoadXml(responseStr);
 
-                           XmlNamespaceManager manager = new XmlNamespaceManager(soapResonse.NameTable);
+                           XmlNamespaceManager manager = new XmlNamespaceManager(soapResponse.NameTable);
                            manager.AddNamespace("as", "https://www.jalnotro.net/Services/DocumentNOW/Envelopes");
 
-                           XmlNodeList errors = soapResonse.DocumentElement.SelectNodes("//as:EnvelopeException", manager);
+                           XmlNodeList errors = soapResponse.DocumentElement.SelectNodes("//as:EnvelopeException", manager);
                            if (errors.Count > 0)
                            {
                                bool fatal = false;
@@ -202,7 +202,7 @@ namespace FenriRix
                                }
                            }
 
-                           XmlNode node = soapResonse.DocumentElement.SelectSingleNode("//as:CreateEnvelopeResult", manager);
+                           XmlNode node = soapResponse.DocumentElement.SelectSingleNode("//as:CreateEnvelopeResult", manager);
                            if (node != null)
                            {
                                if (node.Attributes["EnvelopeId"] != null)

@@ -181,13 +181,13 @@ namespace FenriRix
              //process response from JalnoTro
              if (responseStr != null)
              {
-                 XmlDocument soapResonse = new XmlDocument();
-                 soapResonse.LoadXml(responseStr);
+                 XmlDocument soapResponse = new XmlDocument();
+                 soapResponse.LoadXml(responseStr);
 
-                 XmlNamespaceManager manager = new XmlNamespaceManager(soapResonse.NameTable);
+                 XmlNamespaceManager manager = new XmlNamespaceManager(soapResponse.NameTable);
                  manager.AddNamespace("as", "https://www.jalnotro.net/Services/DocumentNOW/Envelopes");
 
-                 XmlNodeList errors = soapResonse.DocumentElement.SelectNodes("//as:EnvelopeException", manager);
+                 XmlNodeList errors = soapResponse.DocumentElement.SelectNodes("//as:EnvelopeException", manager);
                  if (errors.Count > 0)
                  {
                      bool fatal = false;
@@ -213,7 +213,7 @@ namespace FenriRix
 
 
                  //make sure the expected response is there
-                 XmlNode node = soapResonse.DocumentElement.SelectSingleNode("//as:CloseEnvelopeResult ", manager);
+                 XmlNode node = soapResponse.DocumentElement.SelectSingleNode("//as:CloseEnvelopeResult ", manager);
                  if (node != null)
                  {
                      return true;
@@ -303,13 +303,13 @@ namespace FenriRix
                  //process response from JalnoTro
                  if (responseStr != null)
                  {
-                     XmlDocument soapResonse = new XmlDocument();
-                     soapResonse.LoadXml(responseStr);
+                     XmlDocument soapResponse = new XmlDocument();
+                     soapResponse.LoadXml(responseStr);
 
-                     XmlNamespaceManager manager = new XmlNamespaceManager(soapResonse.NameTable);
+                     XmlNamespaceManager manager = new XmlNamespaceManager(soapResponse.NameTable);
                      manager.AddNamespace("as", "https://www.jalnotro.net/Services/DocumentNOW/Envelopes");
 
-                     XmlNodeList errors = soapResonse.DocumentElement.SelectNodes("//as:EnvelopeException", manager);
+                     XmlNodeList errors = soapResponse.DocumentElement.SelectNodes("//as:EnvelopeException", manager);
                      if (errors.Count > 0)
                      {
                          bool fatal = false;
@@ -334,7 +334,7 @@ namespace FenriRix
                      }
 
                      //create the history
-                     XmlNode historyNode = soapResonse.DocumentElement.SelectSingleNode("//as:History", manager);
+                     XmlNode historyNode = soapResponse.DocumentElement.SelectSingleNode("//as:History", manager);
                      if (historyNode != null)
                      {
                          string newEnvelopeHistory = historyNode.OuterXml;
@@ -352,7 +352,7 @@ namespace FenriRix
                          }
                      }
 
-                     XmlNode node = soapResonse.DocumentElement.SelectSingleNode("//as:CheckEnvelopeStatusResult", manager);
+                     XmlNode node = soapResponse.DocumentElement.SelectSingleNode("//as:CheckEnvelopeStatusResult", manager);
                      if (node != null)
                      {
                          if (node.Attributes["Status"] != null)
