@@ -953,12 +953,11 @@ namespace FenriRix
         /// </summary>
         public int? RetrieveCurrentUsersTimeZoneSettings(IOrganizationService service)
         {
-            IOrganizationService orgservice = service;
             var retrieveTimeZoneCode = new QueryExpression("usersettings") { ColumnSet = new ColumnSet("localeid", "timezonecode") };
             retrieveTimeZoneCode.Criteria = new FilterExpression();
             retrieveTimeZoneCode.Criteria.Conditions.Add(new ConditionExpression("systemuserid", ConditionOperator.EqualUserId));
 
-            var currentUsersSettings = orgservice.RetrieveMultiple(retrieveTimeZoneCode).Entities[0].ToEntity<Entity>();
+            var currentUsersSettings = service.RetrieveMultiple(retrieveTimeZoneCode).Entities[0];
             return (int?)currentUsersSettings.Attributes["timezonecode"];
         }
     }

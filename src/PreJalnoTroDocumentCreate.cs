@@ -295,7 +295,7 @@ namespace FenriRix
                                 }
                                 else
                                 {
-                                    throw new Exception(string.Format("Fatal error(s) occurred submitting to JalnoTro"));
+                                    throw new Exception("Fatal error(s) occurred submitting to JalnoTro");
                                 }
                             }
                             else

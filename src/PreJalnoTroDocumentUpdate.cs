@@ -582,9 +582,9 @@ namespace FenriRix
                                                                     linkedentity.Attributes[childField] = Convert.ToBoolean(sValue);
                                                                 }
                                                             }
-                                                            else if (valObject is Int16 || valObject is short) { linkedentity.Attributes[childField] = Convert.ToInt16(sValue); }
+                                                            else if (valObject is Int16) { linkedentity.Attributes[childField] = Convert.ToInt16(sValue); }
                                                             else if (valObject is Int32) { linkedentity.Attributes[childField] = Convert.ToInt32(sValue); }
-                                                            else if (valObject is Int64 || valObject is long) { linkedentity.Attributes[childField] = Convert.ToInt64(sValue); }
+                                                            else if (valObject is Int64) { linkedentity.Attributes[childField] = Convert.ToInt64(sValue); }
                                                             else if (valObject is Decimal) { linkedentity.Attributes[childField] = Convert.ToDecimal(sValue); }
                                                             else if (valObject is Double) { linkedentity.Attributes[childField] = Convert.ToDouble(sValue); }
                                                             else if (valObject is Money) { linkedentity.Attributes[childField] = new Money(Convert.ToDecimal(sValue)); }

@@ -139,7 +139,7 @@ namespace FenriRix
 
                        if (expiration > 0)
                        {
-                           packet.AppendFormat(@" ExpirationDate=""{0}""", DateTime.Now.Date.AddDays((double)expiration).ToString("yyyy-MM-dd"));
+                           packet.AppendFormat(@" ExpirationDate=""{0}""", DateTime.Now.Date.AddDays(expiration).ToString("yyyy-MM-dd"));
                        }
 
                        packet.Append(@" />");
@@ -214,7 +214,7 @@ namespace FenriRix
                                }
                                else
                                {
-                                   throw new Exception($"Fatal error(s) occurred submitting to JalnoTro");
+                                   throw new Exception("Fatal error(s) occurred submitting to JalnoTro");
                                }
                            }
                            else

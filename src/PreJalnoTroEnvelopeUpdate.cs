@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Security;
 using System.Text;
 using System.Xml;
-using FenriRix;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 
